@@ -197,7 +197,8 @@ internal class JanelaJogo : Form
         MinimumSize = Size.Empty;
         Rectangle area = Screen.FromControl(this).WorkingArea;
         // Com a escala do Windows alta o tamanho em pixel físico engole a tela — referência é o que aparece a 96 DPI.
-        double escala = DeviceDpi / 96.0;
+        using Graphics tela = CreateGraphics();
+        double escala = tela.DpiX / 96.0;
         int w = (int)Math.Min(1280 * escala, area.Width * 0.9);
         int h = (int)Math.Min(720 * escala, area.Height * 0.9);
         // Example at 150% scaling with a 1920×1040 work area: w=min(1920,1728)=1728 and
