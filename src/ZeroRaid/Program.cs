@@ -79,10 +79,10 @@ internal static class Program
         const string mutexNome = @"ZeroRaid.Janela.Unica";
         // The mutex is created owned. createdNew is false when another copy already holds this
         // session-local name.
-        Mutex? mutex = new(true, mutexNome, out bool soQueEuConheco);
+        Mutex? mutex = new(true, mutexNome, out bool criadoAgora);
         try
         {
-            if (!soQueEuConheco)
+            if (!criadoAgora)
             {
                 // Já tem uma aberta. Em vez de zumbir à toa, leva ela pra frente (recuperada se estiver no lixo) e fecha essa.
                 Avisar.TrazerParaFrente();
