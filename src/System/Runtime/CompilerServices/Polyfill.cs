@@ -2,7 +2,7 @@ using System;
 namespace System.Runtime.CompilerServices {
     // Atributos que o compilador usa e que o .NET Framework não traz.
     [AttributeUsage(AttributeTargets.Module, AllowMultiple = false, Inherited = false)]
-    internal sealed class RefSafetyRulesAttribute : Attribute { public readonly int Version; public RefSafetyRulesAttribute(int a) { Version = a; } }
+    internal sealed class RefSafetyRulesAttribute : Attribute { public readonly int Version; public RefSafetyRulesAttribute(int version) { Version = version; } }
 }
 namespace Microsoft.CodeAnalysis {
     /// <summary>
