@@ -18,12 +18,12 @@ internal static class Program
     public static readonly string PASTA_MOTOR = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "ZeroRaid", "motor");
 
     // ------- runtime embutido: as DLLs do WebView2 vêm dentro do próprio .exe --------
-    private static byte[] Recurso(string nome)
+    private static byte[]? Recurso(string nome)
     {
         using Stream? s = typeof(Program).Assembly.GetManifestResourceStream("motor." + nome);
         // Null marks a missing resource; the resolver relies on it to decline assemblies that are
         // not embedded.
-        if (s == null) return null!;
+        if (s == null) return null;
         var m = new MemoryStream();
         s.CopyTo(m);
         return m.ToArray();
@@ -46,7 +46,7 @@ internal static class Program
         AppDomain.CurrentDomain.AssemblyResolve += (s, e) =>
         {
             byte[]? b = Recurso(new AssemblyName(e.Name).Name + ".dll");
-            return b != null ? Assembly.Load(b) : null!;
+            return b != null ? Assembly.Load(b) : null;
         };
         byte[] nativo = Recurso("WebView2Loader.dll")!;
         Directory.CreateDirectory(PASTA_MOTOR);
@@ -79,7 +79,7 @@ internal static class Program
         const string mutexNome = @"ZeroRaid.Janela.Unica";
         // The mutex is created owned. createdNew is false when another copy already holds this
         // session-local name.
-        Mutex? mutex = new(true, mutexNome, out bool criadoAgora);
+        Mutex mutex = new(true, mutexNome, out bool criadoAgora);
         try
         {
             if (!criadoAgora)
@@ -102,7 +102,7 @@ internal static class Program
             }
             Application.Run(new JanelaJogo(url, foto, comLauncher));
         }
-        finally { mutex?.Dispose(); }
+        finally { mutex.Dispose(); }
     }
 }
 
