@@ -91,7 +91,6 @@ internal static class Program
             Application.EnableVisualStyles();
             Application.SetCompatibleTextRenderingDefault(false);
             var url = URL_PADRAO;
-            string? foto = null;
             // The launcher shows unless "--sem-launcher" appears anywhere in the arguments.
             bool comLauncher = Array.IndexOf(args, "--sem-launcher") < 0;
             // The loop stops one short of the end, so a trailing "--url" with no value is ignored.
@@ -100,7 +99,7 @@ internal static class Program
             {
                 if (args[i] == "--url") url = args[i + 1];
             }
-            Application.Run(new JanelaJogo(url, foto, comLauncher));
+            Application.Run(new JanelaJogo(url, null, comLauncher));
         }
         finally { mutex.Dispose(); }
     }
